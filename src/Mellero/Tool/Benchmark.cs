@@ -1,5 +1,4 @@
 using Mellero.Common.Resource;
-using Mellero.Engine;
 
 namespace Mellero.Tool {
     /// <summary>
