@@ -111,6 +111,11 @@ namespace Mellero.Tool {
         }
 
         private void ShowUseGpuAlert() {
+            // The rule of GetSystemInfo: a Radeon or GeForce found by WMI that the engine does not run on.
+            if (summary.foundGpu.Count > 0 && summary.gpu.IndexOf("Radeon") < 0 && summary.gpu.IndexOf("GeForce") < 0) {
+                MessageBox.Show(string.Format("This PC has {0}, but the program runs on {1}.\r\nPlease have the program run on {0}, for example in the graphics driver's settings.",
+                    String.Join(", ", summary.foundGpu), summary.gpu), "GPU", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            }
         }
 
         /// <summary>
