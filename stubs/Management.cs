@@ -123,9 +123,9 @@ namespace System.Management {
                 case "Win32_DiskDrive":
                     // Whole disks named bus-Vendor_Product_Serial, as udev names them; partitions and
                     // aliases without such a name are left out.
-                    foreach (var e in Entries("dev/disk/by-id")) {
-                        var m = Regex.Match(Path.GetFileName(e), @"^([a-z]+)-([^_]+)_(?:(.*)_)?([^_]+?)(?:-\d+:\d+)?$");
-                        if (!m.Success || e.Contains("-part")) {
+                    foreach (var name in Entries("dev/disk/by-id").Select(Path.GetFileName)) {
+                        var m = Regex.Match(name, @"^([a-z]+)-([^_]+)_(?:(.*)_)?([^_]+?)(?:-\d+:\d+)?$");
+                        if (!m.Success || name.Contains("-part")) {
                             continue;
                         }
                         var bus = m.Groups[1].Value.ToUpper();
