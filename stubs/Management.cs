@@ -77,8 +77,7 @@ namespace System.Management {
         }
 
         /// <summary>Vendor and device names from the pci.ids database, else their ids.</summary>
-        static string PciName(string vendor, string device) {
-            var ids = Lines("usr/share/misc/pci.ids").Concat(Lines("usr/share/hwdata/pci.ids")).ToList();
+        static string PciName(List<string> ids, string vendor, string device) {
             var v = ids.FindIndex(l => l.StartsWith(vendor + "  "));
             if (v < 0) {
                 return vendor + ":" + device;
@@ -109,10 +108,11 @@ namespace System.Management {
                     result.Add(Make("PelsWidth", screen.Bounds.Width, "PelsHeight", screen.Bounds.Height, "BitsPerPel", screen.BitsPerPixel));
                     break;
                 case "Win32_VideoController":
+                    var ids = Lines("usr/share/misc/pci.ids").Concat(Lines("usr/share/hwdata/pci.ids")).ToList();
                     foreach (var dev in Entries("sys/bus/pci/devices").Where(d => File.ReadAllText(Path.Combine(d, "class")).StartsWith("0x03"))) {
                         var vendor = File.ReadAllText(Path.Combine(dev, "vendor")).Trim().Substring(2);
                         var device = File.ReadAllText(Path.Combine(dev, "device")).Trim().Substring(2);
-                        result.Add(Make("Caption", PciName(vendor, device)));
+                        result.Add(Make("Caption", PciName(ids, vendor, device)));
                     }
                     break;
                 case "Win32_SoundDevice":
