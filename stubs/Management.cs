@@ -24,16 +24,18 @@ namespace System.Management {
     public class ManagementObject : ManagementBaseObject {
     }
 
-    public class ManagementObjectCollection : List<ManagementObject> {
+    public class ManagementObjectCollection : List<ManagementObject>, IDisposable {
+        public void Dispose() { }
     }
 
-    public class ManagementClass {
+    public class ManagementClass : IDisposable {
         private readonly string className;
         public ManagementClass(string path) { className = path; }
         public ManagementObjectCollection GetInstances() { return Machine.Read(className); }
+        public void Dispose() { }
     }
 
-    public class ManagementObjectSearcher {
+    public class ManagementObjectSearcher : IDisposable {
         private readonly string query;
         public ManagementObjectSearcher(string scope, string query) { this.query = query; }
 
@@ -47,6 +49,8 @@ namespace System.Management {
             }
             return result;
         }
+
+        public void Dispose() { }
     }
 
     static class Machine {

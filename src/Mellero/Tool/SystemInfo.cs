@@ -173,9 +173,9 @@ namespace Mellero.Tool {
                 infos.Add(TextSeparator);
                 await Task.Run(() => {
                     try {
-                        var mc = new ManagementClass(string.Format("Win32_{0}", type));
+                        using var mc = new ManagementClass(string.Format("Win32_{0}", type));
                         if (mc != null) {
-                            var moc = mc.GetInstances();
+                            using var moc = mc.GetInstances();
                             var cnt = 0;
                             foreach (var mo in moc) {
                                 // Instances are numbered only when a class has more than one. For
@@ -275,7 +275,7 @@ namespace Mellero.Tool {
             // none.
             try {
                 // Query the operating system using WMI //
-                ManagementObjectSearcher searcher =
+                using ManagementObjectSearcher searcher =
                     new ManagementObjectSearcher(@"root\CIMV2",
                     "SELECT * FROM Win32_DiskDrive WHERE InterfaceType LIKE '%USB%'");
 
@@ -283,7 +283,8 @@ namespace Mellero.Tool {
                 usbList.Clear();
 
                 // Add the resulting list of USB devices //
-                foreach (ManagementObject drive in searcher.Get()) {
+                using ManagementObjectCollection drives = searcher.Get();
+                foreach (ManagementObject drive in drives) {
                     usbList.Add(new USBInterfaceInfo(drive));
                 }
             } catch (ManagementException err) {
