@@ -184,30 +184,30 @@ namespace Mellero.Tool {
                                     infos.Add(string.Format("#{0}", cnt));
                                     ++cnt;
                                 }
-                                foreach (var @prop in mo.Properties) {
-                                    infos.Add(string.Format("{0} : {1}", @prop.Name, @prop.Value));
-                                    if (type == types[0] && @prop.Name == "Caption") {
+                                foreach (var prop in mo.Properties) {
+                                    infos.Add(string.Format("{0} : {1}", prop.Name, prop.Value));
+                                    if (type == types[0] && prop.Name == "Caption") {
                                         //OSバージョン
-                                        result.os = @prop.Value.ToString();
+                                        result.os = prop.Value.ToString();
                                     }
-                                    if (type == types[0] && @prop.Name == "TotalVisibleMemorySize") {
+                                    if (type == types[0] && prop.Name == "TotalVisibleMemorySize") {
                                         //RAM
-                                        result.ram = @prop.Value.ToString();
+                                        result.ram = prop.Value.ToString();
                                     }
-                                    if (type == types[1] && @prop.Name == "Name") {
+                                    if (type == types[1] && prop.Name == "Name") {
                                         //CPU名
-                                        result.cpu = @prop.Value.ToString();
+                                        result.cpu = prop.Value.ToString();
                                     }
-                                    if (type == types[1] && @prop.Name == "Description") {
+                                    if (type == types[1] && prop.Name == "Description") {
                                         //CPU FAMILY
-                                        result.cpuFamily = @prop.Value.ToString();
+                                        result.cpuFamily = prop.Value.ToString();
                                     }
-                                    if (type == types[3] && @prop.Name == "Caption") {
-                                        var s = @prop.Value.ToString();
+                                    if (type == types[3] && prop.Name == "Caption") {
+                                        var s = prop.Value.ToString();
                                         // The match is case-sensitive. Captions without these
                                         // names are not added to foundGpu.
                                         if (s.IndexOf("Radeon") >= 0 || s.IndexOf("GeForce") >= 0) {
-                                            result.foundGpu.Add(@prop.Value.ToString());
+                                            result.foundGpu.Add(prop.Value.ToString());
                                         }
                                     }
                                 }
