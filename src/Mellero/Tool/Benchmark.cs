@@ -50,10 +50,7 @@ namespace Mellero.Tool {
                 camera.draw(false, 1.0f);
 
                 long current = System.DateTime.Now.Ticks;
-                // One tick is 100 ns, so 10000 ticks is 1 ms. 5000 of those make 50,000,000 ticks,
-                // which is 5 seconds.
-                int sec = 10000;
-                while (System.DateTime.Now.Ticks - current < (5000 * sec)) {
+                while (System.DateTime.Now.Ticks - current < (5000 * System.TimeSpan.TicksPerMillisecond)) {
                     camera.draw(false, 1.0f);
                     // Because result starts at -1, the score is the loop's draw count minus one.
                     result++;
