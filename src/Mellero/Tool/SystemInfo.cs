@@ -445,8 +445,7 @@ namespace Mellero.Tool {
                 // gives "ABC123", the text between the last backslash and the last '&'.
                 int amper = str.LastIndexOf('&');
                 int slash = str.LastIndexOf('\\');
-                int offset = amper - 1;
-                return str.Substring(slash + 1, offset - slash);
+                return str.Substring(slash + 1, amper - 1 - slash);
             }
         }
     }
